@@ -986,20 +986,20 @@ namespace ZallaRia
             string p = string.IsNullOrEmpty(prefix) ? "" : prefix;
 
             if (snap.Zero is { } z && z != 0)
-                levels.Add(new GexLevel(Conv(z, applyRatio), p, 0, IsZero: true, IsCall: false));
+                levels.Add(new GexLevel(Conv(z, applyRatio), p, 0, isZero: true, isCall: false));
 
             if (snap.MajorPos != null)
             {
                 int n = Math.Min(MaxMajorLevels, snap.MajorPos.Length);
                 for (int i = 0; i < n; i++)
-                    levels.Add(new GexLevel(Conv(snap.MajorPos[i], applyRatio), p, i, IsZero: false, IsCall: true));
+                    levels.Add(new GexLevel(Conv(snap.MajorPos[i], applyRatio), p, i, isZero: false, isCall: true));
             }
 
             if (snap.MajorNeg != null)
             {
                 int n = Math.Min(MaxMajorLevels, snap.MajorNeg.Length);
                 for (int i = 0; i < n; i++)
-                    levels.Add(new GexLevel(Conv(snap.MajorNeg[i], applyRatio), p, i, IsZero: false, IsCall: false));
+                    levels.Add(new GexLevel(Conv(snap.MajorNeg[i], applyRatio), p, i, isZero: false, isCall: false));
             }
 
             return levels;

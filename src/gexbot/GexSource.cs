@@ -69,12 +69,15 @@ namespace ZallaRia
             _period       = PeriodPath(period);
         }
 
-        public void Start(int startDelaySeconds = 0)
+        // API address: the GEXBOT_API_URL environment variable, else the real service.
+        private static string ApiUrl => Environment.GetEnvironmentVariable("GEXBOT_API_URL") ?? "https://api.gexbot.com";
+
+        public void Start(int pollGroup = 0)
         {
             _timer = new System.Threading.Timer(
                 state => { _ = PollAsync(); },
                 null,
-                TimeSpan.FromSeconds(startDelaySeconds),
+                TimeSpan.FromSeconds(pollGroup),
                 TimeSpan.FromSeconds(_intervalSecs));
         }
 
@@ -154,7 +157,7 @@ namespace ZallaRia
             if (string.IsNullOrEmpty(_apiKey)) return false;
 
             var resp = await GatedGetAsync(
-                $"https://api.gexbot.com/{_ticker}/classic/{_period}/maxchange", _apiKey).ConfigureAwait(false);
+                $"{ApiUrl}/{_ticker}/classic/{_period}/maxchange", _apiKey).ConfigureAwait(false);
 
             string json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
@@ -223,7 +226,7 @@ namespace ZallaRia
         private async Task<(GexSnapshot Snapshot, string Error)> FetchFullAsync()
         {
             var resp = await GatedGetAsync(
-                $"https://api.gexbot.com/{_ticker}/classic/{_period}", _apiKey).ConfigureAwait(false);
+                $"{ApiUrl}/{_ticker}/classic/{_period}", _apiKey).ConfigureAwait(false);
 
             string json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)

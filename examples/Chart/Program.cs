@@ -63,12 +63,17 @@ for (int bar = 0; bar <= indicator.CurrentBar; bar++)
 int alertsShown = 0, redraws = indicator.RedrawRequests;
 var frame = Render();
 PrintNewAlerts();
-for (int s = 0; s < seconds; s++)
+for (int tenth = 1; tenth <= seconds * 10; tenth++)
 {
-    Thread.Sleep(1000);
-    indicator.Calculate(indicator.CurrentBar);
-    PrintNewAlerts();
-    if (indicator.RedrawRequests != redraws)
+    Thread.Sleep(100);
+    bool tick = tenth % 10 == 0;
+    if (tick)
+    {
+        indicator.Calculate(indicator.CurrentBar);
+        PrintNewAlerts();
+    }
+    // A frame is wanted after each update, as the platform repaints then, and whenever the indicator asks.
+    if (tick || indicator.RedrawRequests != redraws)
     {
         redraws = indicator.RedrawRequests;
         frame = Render();

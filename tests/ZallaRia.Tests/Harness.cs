@@ -102,6 +102,11 @@ public static class Host
         return indicator;
     }
 
+    /// <summary>ZallaRiaAuto on a chart of the given instrument, polling every 10 s.</summary>
+    public static ZallaRiaAuto Auto(string instrument, decimal low, decimal high, params decimal[] closes) =>
+        Open(new ZallaRiaAuto { ApiKey = Api.Key, RefreshIntervalSecs = 10, InstrumentInfo = new InstrumentInfo { Instrument = instrument } },
+            low, high, closes);
+
     public static RenderContext Frame(this Indicator indicator)
     {
         var context = new RenderContext();

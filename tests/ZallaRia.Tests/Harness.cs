@@ -114,6 +114,11 @@ public static class Host
         return context;
     }
 
+    /// <summary>GEX ladder bars at a y, as (start x, end x): lines right of the level lines' dashes.</summary>
+    public static (int, int)[] LadderBars(this RenderContext frame, int y) => frame.Items
+        .Where(i => i.Kind == "line" && i.Bounds.Y == y && i.Bounds.Height == 0 && i.Bounds.X > 700 && i.Bounds.Width > 4)
+        .Select(i => (i.Bounds.X, i.Bounds.Right)).ToArray();
+
     public static string[] Texts(this Indicator indicator) => indicator.Frame().Texts.Select(t => t.Text).ToArray();
 
     /// <summary>Waits until a text of the frame contains the given part; returns that frame's texts.</summary>

@@ -169,14 +169,13 @@ public class JobTests
             Strikes = [[500.2, 300, 300]] });
         using var nq = Host.Open(new ZallaRiaNQ { ApiKey = Api.Key }, 24900, 25100, 25000);
         int yCall = nq.ChartInfo.GetYByPrice(25010), yPut = nq.ChartInfo.GetYByPrice(24990);
-        (int, int)[] Bars(RenderContext f, int y) => LinesAt(f, y).Where(l => l.Bounds.X > 700 && l.Bounds.Width > 4).Select(l => (l.Bounds.X, l.Bounds.Right)).ToArray();
 
         var frame = new RenderContext();
-        Host.WaitFor(() => Bars(frame = nq.Frame(), yCall).Length == 2, "both ladders");
+        Host.WaitFor(() => (frame = nq.Frame()).LadderBars(yCall).Length == 2, "both ladders");
 
         // right of the level lines: origin 88% of 1000 px, full bar 8% = 80 px; B's ladder at 79%
-        Assert.Equal([(880, 960), (790, 870)], Bars(frame, yCall));
-        Assert.Equal([(880, 920)], Bars(frame, yPut));
+        Assert.Equal([(880, 960), (790, 870)], frame.LadderBars(yCall));
+        Assert.Equal([(880, 920)], frame.LadderBars(yPut));
         Assert.Contains(frame.Items, i => i.Kind == "line" && i.Bounds.Y == yCall && i.Color == Color.FromArgb(255, 50, 220, 80));
         var dots = frame.Items.Where(i => i.Kind == "ellipse" && i.Bounds.Y + 2 == yCall).ToArray();
         Assert.Contains(dots, d => d.Bounds.X + 2 == 920 && d.Color.A == 210);
@@ -185,8 +184,8 @@ public class JobTests
         nq.GexLadderMetric = GexLadderMetric.OpenInterest;
         frame = nq.Frame();
 
-        Assert.Equal([(880, 900), (790, 870)], Bars(frame, yCall));
-        Assert.Equal([(880, 960)], Bars(frame, yPut));
+        Assert.Equal([(880, 900), (790, 870)], frame.LadderBars(yCall));
+        Assert.Equal([(880, 960)], frame.LadderBars(yPut));
     }
 
     [Fact]

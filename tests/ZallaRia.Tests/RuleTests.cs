@@ -162,9 +162,7 @@ public class RuleTests
             Strikes = [[1010, 400, 400], [990, -200, -200]] });
         using var cl = Host.Auto("CL", 950, 1050, 1000);
         cl.GexLadderAlignment = align;
-        (int, int)[] Bar(decimal price) => cl.Frame().Items
-            .Where(i => i.Kind == "line" && i.Bounds.Y == cl.ChartInfo.GetYByPrice(price) && i.Bounds.X > 700 && i.Bounds.Width > 4)
-            .Select(i => (i.Bounds.X, i.Bounds.Right)).ToArray();
+        (int, int)[] Bar(decimal price) => cl.Frame().LadderBars(cl.ChartInfo.GetYByPrice(price));
 
         Host.WaitFor(() => Bar(1010).Length > 0, "the ladder");
 

@@ -1718,7 +1718,7 @@ namespace ZallaRia
             };
 
             decimal maxAbs = 0;
-            foreach (var p in priors) { var d = p.delta; if (d > maxAbs) maxAbs = d; }
+            foreach (var p in priors) { var d = Math.Abs(p.delta); if (d > maxAbs) maxAbs = d; }
             if (maxAbs == 0) maxAbs = 1;
 
             int xBase = region.Right - ZgDotRightOffset;
@@ -1730,7 +1730,7 @@ namespace ZallaRia
                 int y = ChartInfo.GetYByPrice(pA);
                 if (y < region.Top - 2 || y > region.Bottom + 2) continue;
                 var (color, size) = stack[i];
-                float rel = (float)(delta / maxAbs);
+                float rel = (float)(Math.Abs(delta) / maxAbs);
                 float alphaFade = 1f - (i / (float)stack.Length) * 0.6f;
                 int intensity = (int)(255 * alphaFade * (0.4f + rel * 0.5f));
                 var colored = Color.FromArgb(Math.Max(20, Math.Min(255, intensity)), color.R, color.G, color.B);

@@ -124,8 +124,8 @@ namespace ZallaRia
                 }
 
                 var (snap, err) = await FetchFullAsync().ConfigureAwait(false);
-                if (err is not null) { _lastError = err; return; }
-                if (snap is null)    { _lastError = "Parse error (unexpected JSON format)"; return; }
+                if (err is not null) { _lastError = err; _lastMaxChange = null; return; }
+                if (snap is null)    { _lastError = "Parse error (unexpected JSON format)"; _lastMaxChange = null; return; }
 
                 // Inject hot contract deltas
                 snap.CurrentHotStrike      = _hcS;  snap.CurrentHotGexDelta = _hcD;
@@ -143,6 +143,7 @@ namespace ZallaRia
             catch (Exception ex)
             {
                 _lastError = ex.GetType().Name + ": " + ex.Message;
+                _lastMaxChange = null;
             }
             finally
             {
@@ -156,7 +157,7 @@ namespace ZallaRia
         {
             if (string.IsNullOrEmpty(_apiKey)) return false;
 
-            var resp = await GatedGetAsync(
+            using var resp = await GatedGetAsync(
                 $"{ApiUrl}/{_ticker}/classic/{_period}/maxchange", _apiKey).ConfigureAwait(false);
 
             string json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -225,7 +226,7 @@ namespace ZallaRia
 
         private async Task<(GexSnapshot Snapshot, string Error)> FetchFullAsync()
         {
-            var resp = await GatedGetAsync(
+            using var resp = await GatedGetAsync(
                 $"{ApiUrl}/{_ticker}/classic/{_period}", _apiKey).ConfigureAwait(false);
 
             string json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);

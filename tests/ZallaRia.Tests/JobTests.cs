@@ -157,6 +157,12 @@ public class JobTests
 
         Assert.Equal(["/NQ_NDX/classic/zero/maxchange", "/NQ_NDX/classic/zero", "/NQ_NDX/classic/zero/maxchange", "/NQ_NDX/classic/zero"], Of(api, "NQ_NDX"));
         Assert.Equal(["/QQQ/classic/zero/maxchange", "/QQQ/classic/zero", "/QQQ/classic/zero/maxchange"], Of(api, "QQQ"));
+
+        // A failed fetch after a change is made again on the next poll, though maxchange is the same
+        api.Write("NQ_NDX", "zero", "[1,2]", """{"current":[25175,700]}""");
+        Host.WaitFor(() => Of(api, "NQ_NDX") is { Length: > 4 } r && r[^1] == "/NQ_NDX/classic/zero", "the failed fetch");
+        api.Write("NQ_NDX", "zero", """{"spot":25000,"zero_gamma":24880}""", null);
+        nq.WaitForText("⚡  NOW   25175");
     }
 
     [Fact]

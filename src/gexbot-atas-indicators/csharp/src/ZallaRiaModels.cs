@@ -104,7 +104,7 @@ public sealed class GexSnapshot
     }
 
     /// <summary>
-    /// Returns the largest gex value across every strike in
+    /// Returns the largest gex magnitude (<c>|gex|</c>) across every strike in
     /// <see cref="Strikes"/>. Returns 0 when the chain is missing.
     /// </summary>
     public decimal GetMaxStrikeGex()
@@ -113,7 +113,7 @@ public sealed class GexSnapshot
         decimal max = 0m;
         foreach (var (_, v) in Strikes)
         {
-            var av = v;
+            var av = Math.Abs(v);
             if (av > max) max = av;
         }
         return max;

@@ -291,7 +291,7 @@ namespace ZallaRia
                     foreach (var row in arr.EnumerateArray())
                     {
                         if (row.ValueKind != JsonValueKind.Array) continue;
-                        decimal s = 0m, callVol = 0m, callOI = 0m;
+                        decimal s = 0m, gexVol = 0m, gexOI = 0m;
                         var prs = new List<decimal>();
                         int idx = 0;
                         foreach (var el in row.EnumerateArray())
@@ -299,8 +299,8 @@ namespace ZallaRia
                             switch (idx)
                             {
                                 case 0: if (el.ValueKind == JsonValueKind.Number) s      = el.GetDecimal(); break;
-                                case 1: if (el.ValueKind == JsonValueKind.Number) callVol = el.GetDecimal(); break;
-                                case 2: if (el.ValueKind == JsonValueKind.Number) callOI  = el.GetDecimal(); break;
+                                case 1: if (el.ValueKind == JsonValueKind.Number) gexVol = el.GetDecimal(); break;
+                                case 2: if (el.ValueKind == JsonValueKind.Number) gexOI  = el.GetDecimal(); break;
                                 case 3:
                                     if (el.ValueKind == JsonValueKind.Array)
                                         foreach (var p in el.EnumerateArray())
@@ -310,18 +310,18 @@ namespace ZallaRia
                             if (++idx > 3) break;
                         }
                         if (s == 0m) continue;
-                        if (callOI != 0m)
+                        if (gexOI != 0m)
                         {
-                            strikes.Add((s, Math.Abs(callOI)));
-                            if (callOI > 0m) posCand.Add((s, callOI));
-                            else             negCand.Add((s, -callOI));
+                            strikes.Add((s, Math.Abs(gexOI)));
+                            if (gexOI > 0m) posCand.Add((s, gexOI));
+                            else            negCand.Add((s, -gexOI));
                         }
-                        if (callVol != 0m || callOI != 0m)
+                        if (gexVol != 0m || gexOI != 0m)
                             fullStrikes.Add(new GexStrike
                             {
                                 Price          = s,
-                                GexVol         = callVol,
-                                GexOI          = callOI,
+                                GexVol         = gexVol,
+                                GexOI          = gexOI,
                                 Priors         = prs.Count > 0 ? prs.ToArray() : Array.Empty<decimal>()
                             });
                     }

@@ -1319,17 +1319,17 @@ namespace ZallaRia
             // Fill strength reflects proximity on the side of ZG where price currently is;
             // the other side stays mostly background.
             bool onCallSide = _aboveZgA;
-            float greenA = onCallSide
+            float callSideAlpha = onCallSide
                 ? baseA + _proximityPctA * boost
                 : baseA * 0.35f;
-            float redA = !onCallSide
+            float putSideAlpha = !onCallSide
                 ? baseA + _proximityPctA * boost
                 : baseA * 0.35f;
             // When AMPLIFYING, weaken both fills
             if (_regimeLabelA == "AMPLIFYING")
             {
-                greenA *= 0.25f;
-                redA *= 0.25f;
+                callSideAlpha *= 0.25f;
+                putSideAlpha *= 0.25f;
             }
 
             // Green fill between ZG and the put wall
@@ -1338,7 +1338,7 @@ namespace ZallaRia
             gT = Math.Max(gT, region.Top);
             gB = Math.Min(gB, region.Bottom);
             if (gB > gT)
-                ctx.FillRectangle(WithAlpha(ZoneFillGreenColor, (int)redA), new Rectangle(region.Left, gT, region.Width, gB - gT));
+                ctx.FillRectangle(WithAlpha(ZoneFillGreenColor, (int)putSideAlpha), new Rectangle(region.Left, gT, region.Width, gB - gT));
 
             // Red fill between the call wall and ZG
             int rT = Math.Min(yPos, yZG);
@@ -1346,7 +1346,7 @@ namespace ZallaRia
             rT = Math.Max(rT, region.Top);
             rB = Math.Min(rB, region.Bottom);
             if (rB > rT)
-                ctx.FillRectangle(WithAlpha(ZoneFillRedColor, (int)greenA), new Rectangle(region.Left, rT, region.Width, rB - rT));
+                ctx.FillRectangle(WithAlpha(ZoneFillRedColor, (int)callSideAlpha), new Rectangle(region.Left, rT, region.Width, rB - rT));
         }
 
         /// <summary>Highlight price ranges where Source A and Source B levels cluster.</summary>
@@ -1450,7 +1450,7 @@ namespace ZallaRia
             float baseAlpha = isPrimary
                 ? (amplify ? 0.3f : isActive ? 0.45f + _proximityPctA * 0.35f : 0.35f)
                 : 0.4f;
-            int indexWeight = (int)(Math.Min(1f, baseAlpha * 0.6f + rel * 0.4f + 0.1f) * 255f * tier);
+            int alpha = (int)(Math.Min(1f, baseAlpha * 0.6f + rel * 0.4f + 0.1f) * 255f * tier);
 
             // Thickness: primary level grows with GEX; secondary levels stay thin.
             int lWidth = isPrimary
@@ -1466,7 +1466,7 @@ namespace ZallaRia
 
             return new LevelVisuals
             {
-                Alpha = indexWeight,
+                Alpha = alpha,
                 Width = lWidth,
                 IsDashed = dash,
                 Label = label,
@@ -1858,20 +1858,20 @@ namespace ZallaRia
                 catch { continue; }       // OnRender can fire before all candle bars are ready
                 decimal close = candle.Close;
                 decimal prevClose = bar > 0 ? GetCandle(bar - 1).Close : close;
-                int yA_price = ChartInfo.GetYByPrice(candle.Low);
-                int yB_price = ChartInfo.GetYByPrice(candle.High);
+                int yLow = ChartInfo.GetYByPrice(candle.Low);
+                int yHigh = ChartInfo.GetYByPrice(candle.High);
 
                 // DAMPENING + up candle near the put wall → buy bounce marker below the candle
                 if (_regimeLabelA == "DAMPENING" && close - putWallA < SignalProximityPts && close - putWallA > -SignalProximityPts / 2 && candle.Close >= candle.Open)
-                    ctx.DrawString("▲", font, SignalBuyColor, x - 4, yA_price + SignalDotOffset);
+                    ctx.DrawString("▲", font, SignalBuyColor, x - 4, yLow + SignalDotOffset);
 
                 // DAMPENING + down candle near the call wall → sell bounce marker above the candle
                 if (_regimeLabelA == "DAMPENING" && callWallA - close < SignalProximityPts && callWallA - close > -SignalProximityPts / 2 && candle.Close <= candle.Open)
-                    ctx.DrawString("▼", font, SignalSellColor, x - 4, yB_price - SignalDotOffset - SignalDotSize);
+                    ctx.DrawString("▼", font, SignalSellColor, x - 4, yHigh - SignalDotOffset - SignalDotSize);
 
                 // ZG cross (either direction) → yellow watch marker below the candle
                 if (Math.Sign(close - zgA) != Math.Sign(prevClose - zgA))
-                    ctx.DrawString("◦", font, SignalWatchColor, x - 4, yA_price + SignalDotOffset);
+                    ctx.DrawString("◦", font, SignalWatchColor, x - 4, yLow + SignalDotOffset);
 
                 // AMPLIFYING + strong same-direction momentum over last 5 bars → trend-follow arrow
                 if (_regimeLabelA == "AMPLIFYING" && bar > 4)
@@ -1880,7 +1880,7 @@ namespace ZallaRia
                     if (Math.Abs(dirSum) > TrendMomentumThreshold)
                     {
                         string glyph = dirSum > 0 ? "▲▲" : "▼▼";
-                        int yMark = dirSum > 0 ? yA_price + SignalDotOffset : yB_price - SignalDotOffset - SignalDotSize;
+                        int yMark = dirSum > 0 ? yLow + SignalDotOffset : yHigh - SignalDotOffset - SignalDotSize;
                         ctx.DrawString(glyph, font, SignalTrendColor, x - 5, yMark);
                     }
                 }
@@ -2109,9 +2109,9 @@ namespace ZallaRia
                     int trailStart = trailForSparkA.Count - trailN;
                     int slotPx = Math.Max(1, colMax / trailN);
                     int prevX = -1, prevY = drrSparkCenterY;
-                    for (int barStart = 0; barStart < trailN; barStart++)
+                    for (int i = 0; i < trailN; i++)
                     {
-                        var pt = trailForSparkA[trailStart + barStart];
+                        var pt = trailForSparkA[trailStart + i];
                         var drr = pt.Drr;
                         double drrD = (double)drr;
 
@@ -2119,7 +2119,7 @@ namespace ZallaRia
                         float drrRatio = (float)(drrD / (double)drrMax);
                         float sparkHeightF = drrRatio * drrSparkH;
 
-                        int x = drrSparkLeft + barStart * slotPx;
+                        int x = drrSparkLeft + i * slotPx;
                         int y = drrSparkCenterY - (int)sparkHeightF;
 
                         // Never draw beyond the sparkline area

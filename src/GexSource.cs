@@ -265,7 +265,7 @@ namespace ZallaRia
 
                 decimal? GetNum(string name) =>
                     root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number
-                        ? v.GetDecimal() : (decimal?)null;
+                        ? v.GetDecimal() : null;
 
                 var spot = GetNum("spot") ?? GetNum("price") ?? GetNum("last");
                 var zg   = GetNum("zero_gamma") is { } z && z != 0m ? z : (decimal?)null;

@@ -10,8 +10,6 @@ using OFT.Rendering.Context;
 using OFT.Rendering.Tools;
 using Color = System.Drawing.Color;
 using Pen = OFT.Rendering.Tools.RenderPen;
-using RenderFont = OFT.Rendering.Tools.RenderFont;
-using RenderStringFormat = OFT.Rendering.Tools.RenderStringFormat;
 
 namespace ZallaRia
 {
@@ -591,8 +589,8 @@ namespace ZallaRia
 
             if (_expiryMode == ExpiryPeriod.ZENNETRACombined)
             {
-                _combinedA = new GexSource[3];
-                for (var i = 0; i < 3; i++)
+                _combinedA = new GexSource[_allPeriods.Length];
+                for (var i = 0; i < _allPeriods.Length; i++)
                 {
                     _combinedA[i] = new GexSource(TickerA, _apiKey, _refreshIntervalSecs, _allPeriods[i]);
                     _combinedA[i].OnDataUpdated += OnCombinedUpdated;
@@ -600,12 +598,12 @@ namespace ZallaRia
                 }
                 if (!string.IsNullOrEmpty(TickerB))
                 {
-                    _combinedB = new GexSource[3];
-                    for (var i = 0; i < 3; i++)
+                    _combinedB = new GexSource[_allPeriods.Length];
+                    for (var i = 0; i < _allPeriods.Length; i++)
                     {
                         _combinedB[i] = new GexSource(TickerB, _apiKey, _refreshIntervalSecs, _allPeriods[i]);
                         _combinedB[i].OnDataUpdated += OnCombinedUpdated;
-                        _combinedB[i].Start(pollGroup: 3 + i);
+                        _combinedB[i].Start(pollGroup: _allPeriods.Length + i);
                     }
                 }
             }
@@ -1070,10 +1068,10 @@ namespace ZallaRia
                 {
                     foreach (var gi in group) used[gi] = true;
                     var avgP = group.Sum(gi => all[gi].price) / group.Count;
-                    var bits = new bool[3];
+                    var bits = new bool[_periodLabels.Length];
                     foreach (var gi in group) bits[all[gi].src] = true;
                     var periodStr = "";
-                    for (int pi = 0; pi < 3; pi++)
+                    for (int pi = 0; pi < _periodLabels.Length; pi++)
                         if (bits[pi]) { if (periodStr.Length > 0) periodStr += "+"; periodStr += _periodLabels[pi]; }
 
                     bool isZ = t1 == 0;
@@ -2157,8 +2155,7 @@ namespace ZallaRia
                         trailN = Math.Min(trailN, colMax);                    // 1px per column max
                         int slotPx = Math.Max(1, colMax / trailN);
                         int trailStart = trailForSparkB.Count - trailN;
-                        decimal drrMax;
-                        drrMax = 0;
+                        decimal drrMax = 0;
                         for (int i = trailForSparkB.Count - trailN; i < trailForSparkB.Count; i++)
                         {
                             var v = Math.Abs(trailForSparkB[i].Drr);
